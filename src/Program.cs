@@ -14,13 +14,12 @@ namespace ShellBatchSync
         private string m_acadLayoutFileName;
         private object m_factoryAutomationObject;
         /// <summary>
-        /// Holds the result of the most recent sync only; in folder mode each file overwrites it,
-        /// and Main never returns it to the caller.
+        /// Holds the result of the most recent sync only; in folder mode each file overwrites it.
         /// </summary>
         private static int exitCode = 0;
         private bool m_recursiveSearch = false;
 
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
             try
             {
@@ -30,6 +29,7 @@ namespace ShellBatchSync
             {
                 Console.Out.WriteLine(argEx.Message);
             }
+            return exitCode;
         }
 
         private Program(string[] args)
