@@ -14,7 +14,7 @@ namespace ShellBatchSync
         private string m_acadLayoutFileName;
         private object m_factoryAutomationObject;
         /// <summary>
-        /// Holds the result of the most recent sync only; in folder mode each file overwrites it.
+        /// Holds the result of the most recent sync; in folder mode the first failure is kept.
         /// </summary>
         private static int exitCode = 0;
         private bool m_recursiveSearch = false;
@@ -59,11 +59,11 @@ namespace ShellBatchSync
 
             string path = args[0];
 
-            // A file that exists but lacks a lower-case ".dwg" extension is ignored without any
+            // A file that exists but lacks a ".dwg" extension, in any case, is ignored without any
             // message.
             if (File.Exists(path))
             {
-                if (Path.GetExtension(path).Equals(".dwg"))
+                if (Path.GetExtension(path).Equals(".dwg", StringComparison.OrdinalIgnoreCase))
                 {
                     m_acadLayoutFileName = path;
                 }
@@ -159,7 +159,7 @@ namespace ShellBatchSync
             dynamic invAppObj = GetFactoryAutomationObject();
 
             // Null when the automation object could not be obtained; the reason has already been
-            // logged, and the file still counts as a success.
+            // logged, and the file fails.
             if (invAppObj != null) 
             {
                 // A false return leaves nothing open here, so nothing is closed.
@@ -181,7 +181,15 @@ namespace ShellBatchSync
                         doc.Close(SkipSave: true);
                     }
                 }
+                else
+                {
+                    throw new InvalidOperationException("The layout could not be opened: " + acadLayoutPath);
+                }
             } 
+            else
+            {
+                throw new InvalidOperationException("The factory automation object is not available");
+            }
 
         }
 
@@ -211,12 +219,18 @@ namespace ShellBatchSync
             DirectoryInfo dir = new DirectoryInfo(m_folderPath);
 
             SearchOption recurseSubFolders = m_recursiveSearch ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-            // Every file is tried in turn; a failure only sets the exit code and never stops the
-            // loop.
-            foreach(var dwgFile in dir.GetFiles("*.dwg", recurseSubFolders))
+            // Every file is tried in turn; a failure never stops the loop, and its exit code is
+            // kept so that a later success does not hide it. The extension is matched in any case.
+            int folderExitCode = 0;
+            foreach(var dwgFile in dir.GetFiles("*", recurseSubFolders).Where(f => f.Extension.Equals(".dwg", StringComparison.OrdinalIgnoreCase)))
             {   
-                SyncProcess(dwgFile.FullName);
+                int fileExitCode = SyncProcess(dwgFile.FullName);
+                if (folderExitCode == 0)
+                {
+                    folderExitCode = fileExitCode;
+                }
             }
+            exitCode = folderExitCode;
         }
 
         static void LogMessage(string message, params object[] args)

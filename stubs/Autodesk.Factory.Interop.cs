@@ -1,6 +1,6 @@
 // Plain stand-in for the CAD host (Inventor with its factory-layout add-in), which cannot run here.
-// It holds only the members that BatchSync calls. The host is always running; opening a layout
-// loads the assembly document beside the layout-data file, whose content is simply the layout
+// It holds only the members that BatchSync calls. The host is running unless a test says not; opening
+// a layout loads the assembly document beside the layout-data file, whose content is simply the layout
 // data's text.
 using System.IO;
 
@@ -8,13 +8,18 @@ namespace Autodesk.Factory.Interop
 {
     public class InventorAutomation
     {
+        /// <summary>
+        /// Only a test turns the host off.
+        /// </summary>
+        public static bool HostRunning { get; set; } = true;
+
         public Inventor.Application InventorApplication { get; } = new Inventor.Application();
 
         public bool TryGetFactoryAutomation(out object factoryAutomation, out string reason)
         {
-            factoryAutomation = new FactoryAutomation(InventorApplication);
-            reason = string.Empty;
-            return true;
+            factoryAutomation = HostRunning ? new FactoryAutomation(InventorApplication) : null;
+            reason = HostRunning ? string.Empty : "The CAD host is not running";
+            return HostRunning;
         }
     }
 

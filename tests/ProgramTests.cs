@@ -1,3 +1,4 @@
+using Autodesk.Factory.Interop;
 using System;
 using System.IO;
 using System.Reflection;
@@ -65,16 +66,36 @@ namespace ShellBatchSync.Tests
             Assert.DoesNotContain("Started", output);
         }
 
-        [Fact]
-        public void DrawingWithLayoutDataIsSynced()
+        [Theory]
+        [InlineData("line1.dwg")]
+        [InlineData("LINE1.DWG")]
+        public void DrawingWithLayoutDataIsSynced(string fileName)
         {
-            string drawing = MakeDrawing("line1.dwg", "layout of line 1");
+            string drawing = MakeDrawing(fileName, "layout of line 1");
 
             var (exitCode, output) = Run(drawing);
 
             Assert.Equal(0, exitCode);
             Assert.Contains("** BatchSync finished successfully for AutoCAD layout: " + drawing, output);
-            Assert.Equal("layout of line 1", File.ReadAllText(Path.Combine(m_folder, "line1.iam")));
+            Assert.Equal("layout of line 1", File.ReadAllText(Path.ChangeExtension(drawing, "iam")));
+        }
+
+        [Fact]
+        public void DrawingFailsWhenTheHostIsNotRunning()
+        {
+            string drawing = MakeDrawing("line1.dwg", "layout of line 1");
+            InventorAutomation.HostRunning = false;
+            try
+            {
+                var (exitCode, output) = Run(drawing);
+
+                Assert.Equal(3, exitCode);
+                Assert.Contains("** BatchSync failed for AutoCAD layout: " + drawing, output);
+            }
+            finally
+            {
+                InventorAutomation.HostRunning = true;
+            }
         }
 
         [Fact]
@@ -108,15 +129,23 @@ namespace ShellBatchSync.Tests
         public void FolderSyncsTopLevelOnlyUnlessRecursive()
         {
             string top = MakeDrawing("top.dwg", "top layout");
+            string upper = MakeDrawing("UPPER.DWG", "upper layout");
             string nested = MakeDrawing(Path.Combine("sub", "nested.dwg"), "nested layout");
 
             Assert.Equal(0, Run(m_folder).ExitCode);
             Assert.True(File.Exists(Path.ChangeExtension(top, "iam")));
+            Assert.True(File.Exists(Path.ChangeExtension(upper, "iam")));
             Assert.False(File.Exists(Path.ChangeExtension(nested, "iam")));
 
             string output = Run(m_folder, "/S").Output;
             Assert.Contains("** BatchSync Started for all DWG files in location", output);
             Assert.True(File.Exists(Path.ChangeExtension(nested, "iam")));
+
+            // A failure is not hidden by a later success, whichever of the two drawings comes last.
+            string failing = MakeDrawing("failing.dwg");
+            Assert.Equal(3, Run(m_folder).ExitCode);
+            File.Move(Path.ChangeExtension(top, "LayoutData"), Path.ChangeExtension(failing, "LayoutData"));
+            Assert.Equal(3, Run(m_folder).ExitCode);
         }
 
         [Fact]
