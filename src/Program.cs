@@ -110,20 +110,20 @@ namespace ShellBatchSync
                         // The layout-data path, not the drawing path, is what gets passed on and
                         // matched against the open document.
                         SyncInventorLayoutFromAutoCADLayout(layoutDataFileName);
-                        Console.Out.WriteLine("** BatchSync finished successfully for AutoCAD layout: " + acadLayoutFileName.ToString());
+                        Console.Out.WriteLine("** BatchSync finished successfully for AutoCAD layout: " + acadLayoutFileName);
                         Console.Out.WriteLine(" - BatchSync returning Exit Code:  0");
-                        LogMessage("** BatchSync finished successfully for AutoCAD layout: " + acadLayoutFileName.ToString());
+                        LogMessage("** BatchSync finished successfully for AutoCAD layout: " + acadLayoutFileName);
                         LogMessage(" - BatchSync returning Exit Code:  0");
                         exitCode = 0;
                         return exitCode;
                     }
                     else 
                     {
-                        Console.Out.WriteLine("** BatchSync failed for AutoCAD layout: " + acadLayoutFileName.ToString());
-                        Console.Out.WriteLine(" - Please open the " + acadLayoutFileName.ToString() + " and save to create " + layoutDataFileName.ToString() + " before sync.");
+                        Console.Out.WriteLine("** BatchSync failed for AutoCAD layout: " + acadLayoutFileName);
+                        Console.Out.WriteLine(" - Please open the " + acadLayoutFileName + " and save to create " + layoutDataFileName + " before sync.");
                         Console.Out.WriteLine(" - BatchSync returning Exit Code:  3");
-                        LogMessage("** BatchSync failed for AutoCAD layout: " + acadLayoutFileName.ToString());
-                        LogMessage(" - Please open the " + acadLayoutFileName.ToString() + " and save to create " + layoutDataFileName.ToString() + " before sync.");
+                        LogMessage("** BatchSync failed for AutoCAD layout: " + acadLayoutFileName);
+                        LogMessage(" - Please open the " + acadLayoutFileName + " and save to create " + layoutDataFileName + " before sync.");
                         LogMessage(" - BatchSync returning Exit Code:  3");
                         exitCode = 3;
                         return exitCode;
@@ -132,10 +132,10 @@ namespace ShellBatchSync
                 catch (Exception ex)
                 {
                     string exMessage = string.Format("** Exception occurred during processing: {0}", ex.Message);
-                    LogMessage("** BatchSync failed for AutoCAD layout: " + acadLayoutFileName.ToString());
+                    LogMessage("** BatchSync failed for AutoCAD layout: " + acadLayoutFileName);
                     LogMessage(exMessage);
                     LogMessage("=============================================================");
-                    Console.Error.WriteLine("** BatchSync failed for AutoCAD layout: " + acadLayoutFileName.ToString());
+                    Console.Error.WriteLine("** BatchSync failed for AutoCAD layout: " + acadLayoutFileName);
                     Console.Error.WriteLine(exMessage);
                     Console.Error.WriteLine(" - BatchSync returning Exit Code:  3");
                     exitCode = 3;
