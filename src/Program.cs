@@ -152,25 +152,25 @@ namespace ShellBatchSync
             }
         }
 
-        public void SyncInventorLayoutFromAutoCADLayout(string acadLayoutPath)
+        public void SyncInventorLayoutFromAutoCADLayout(string layoutDataFileName)
         {
             // Dynamic because the automation object comes back as a plain object; its members are
             // bound at run time.
-            dynamic invAppObj = GetFactoryAutomationObject();
+            dynamic factoryAutomationObject = GetFactoryAutomationObject();
 
             // Null when the automation object could not be obtained; the reason has already been
             // logged, and the file fails.
-            if (invAppObj != null) 
+            if (factoryAutomationObject != null) 
             {
                 // A false return leaves nothing open here, so nothing is closed.
-                if (invAppObj.OpenLayout(acadLayoutPath))
+                if (factoryAutomationObject.OpenLayout(layoutDataFileName))
                 {
                     Inventor._Document doc = m_InventorAutomation.InventorApplication.ActiveDocument;
 
                     // OpenLayout can leave a different document active, so only the document whose
                     // path maps to this layout-data file is saved and closed; the comparison
                     // ignores case, as Windows paths do.
-                    if (doc != null && string.Compare(Path.ChangeExtension(doc.FullFileName, "LayoutData"), acadLayoutPath, ignoreCase: true) == 0)
+                    if (doc != null && string.Compare(Path.ChangeExtension(doc.FullFileName, "LayoutData"), layoutDataFileName, ignoreCase: true) == 0)
                     {
                         if (doc.Dirty)
                         {
@@ -183,7 +183,7 @@ namespace ShellBatchSync
                 }
                 else
                 {
-                    throw new InvalidOperationException("The layout could not be opened: " + acadLayoutPath);
+                    throw new InvalidOperationException("The layout could not be opened: " + layoutDataFileName);
                 }
             } 
             else
